@@ -172,12 +172,13 @@ namespace HijackThisRemoteClient
 					myProcess.WaitForExit();
 					bSetupRunning = false;
 					File.Delete(strTempFileName);
+					this.Closing -= new System.ComponentModel.CancelEventHandler(this.UpgradeForm_Closing);
 					Application.Exit();
 
-				} else
-				{
-					MessageBox.Show("There was a problem while downloading the update. Please try again at a later time.");
 				}
+			} else
+			{
+				MessageBox.Show("There was a problem while downloading the update. Please try again at a later time.");
 			}
 
 		}
@@ -222,6 +223,7 @@ namespace HijackThisRemoteClient
 			try
 			{
 				objStream = GetURLStream(strURL);
+				bSuccess = objStream!=null;
 
 				if(objStream!=null)
 				{
@@ -311,6 +313,7 @@ namespace HijackThisRemoteClient
 						// User clicked Yes, abort ..
 						MyThread.Resume();
 						MyThread.Abort();
+						this.Closing -= new System.ComponentModel.CancelEventHandler(this.UpgradeForm_Closing);
 						Application.Exit();
 					} else
 					{
