@@ -43,6 +43,7 @@ namespace Tests
 				first.Kill();
 				if(second!=null)
 					second.Kill();
+				File.Delete(path);
 			}
 		}
 
