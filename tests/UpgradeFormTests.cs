@@ -38,6 +38,20 @@ namespace Tests
 			return "http://127.0.0.1:"+port+"/";
 		}
 
+		/// <summary>
+		/// Runs the upgrade program against url with Setup.exe as the uninstaller; true where it ended by itself within milliseconds
+		/// </summary>
+		static bool RunUpgrade(string url, string folder, int milliseconds)
+		{
+			using(Process program = StartMono("HijackThisRemoteClient.exe", url+"Setup.exe Upgrade Setup.exe /uninstall", folder))
+			{
+				bool exited = program.WaitForExit(milliseconds);
+				if(!exited)
+					program.Kill();
+				return exited;
+			}
+		}
+
 		[Fact]
 		public void Upgrade_UninstallsInstallsAndExits()
 		{
@@ -54,14 +68,9 @@ namespace Tests
 				context.Response.Close();
 			}, null);
 
-			using(Process program = StartMono("HijackThisRemoteClient.exe", url+"Setup.exe Upgrade Setup.exe /uninstall", folder))
-			{
-				bool exited = program.WaitForExit(60000);
-				if(!exited)
-					program.Kill();
-				server.Close();
-				Assert.True(exited);
-			}
+			bool exited = RunUpgrade(url, folder, 60000);
+			server.Close();
+			Assert.True(exited);
 			string[] log = File.ReadAllLines(Path.Combine(folder, "setup.log"));
 			Assert.Equal(2, log.Length);
 			Assert.EndsWith("Setup.exe /uninstall", log[0]);
@@ -73,13 +82,7 @@ namespace Tests
 		public void FailedDownload_KeepsRunningAndInstallsNothing()
 		{
 			string folder = NewFolder();
-			using(Process program = StartMono("HijackThisRemoteClient.exe", ServerURL()+"Setup.exe Upgrade Setup.exe /uninstall", folder))
-			{
-				bool exited = program.WaitForExit(8000);
-				if(!exited)
-					program.Kill();
-				Assert.False(exited);
-			}
+			Assert.False(RunUpgrade(ServerURL(), folder, 8000));
 			Assert.False(File.Exists(Path.Combine(folder, "setup.log")));
 		}
 	}
