@@ -19,7 +19,7 @@ typedef struct
 	uint32_t th32ModuleID, cntThreads, th32ParentProcessID;
 	int32_t pcPriClassBase;
 	uint32_t dwFlags;
-	char szExeFile[256];
+	char szExeFile[260];
 } PROCESSENTRY32;
 
 typedef struct
@@ -142,6 +142,13 @@ int Process32Next(int h, PROCESSENTRY32 *pe)
 	pe->th32ProcessID = e->pid;
 	memcpy(pe->szExeFile, e->name, 256);
 	return 1;
+}
+
+int Process32First(int h, PROCESSENTRY32 *pe)
+{
+	if (is_handle(h, SNAPSHOT))
+		handles[h - 1].next = 0;
+	return Process32Next(h, pe);
 }
 
 int OpenProcess(uint32_t desired, int inherit, uint32_t pid)

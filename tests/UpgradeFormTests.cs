@@ -52,8 +52,10 @@ namespace Tests
 			}
 		}
 
-		[Fact]
-		public void Upgrade_UninstallsInstallsAndExits()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void Upgrade_UninstallsInstallsAndExits(bool withoutLength)
 		{
 			string url = ServerURL(), folder = NewFolder();
 			HttpListener server = new HttpListener();
@@ -63,7 +65,10 @@ namespace Tests
 			{
 				HttpListenerContext context = server.EndGetContext(result);
 				byte[] setup = File.ReadAllBytes(Path.Combine(Folder, "Setup.exe"));
-				context.Response.ContentLength64 = setup.Length;
+				if(withoutLength)
+					context.Response.SendChunked = true;
+				else
+					context.Response.ContentLength64 = setup.Length;
 				context.Response.OutputStream.Write(setup, 0, setup.Length);
 				context.Response.Close();
 			}, null);

@@ -151,8 +151,11 @@ namespace HijackThisRemoteClient
 				System.Diagnostics.Process myProcess = null;
 
 				// remove old program (if parameter is given)...
-				m_StatusText.Text = "Removing old version ..";
-				m_PercentText.Text = "100%";
+				this.Invoke(new MethodInvoker(delegate
+				{
+					m_StatusText.Text = "Removing old version ..";
+					m_PercentText.Text = "100%";
+				}));
 				bSetupRunning = true;
 				if(m_UninstallFileName.Length>0)
 				{
@@ -164,7 +167,10 @@ namespace HijackThisRemoteClient
 				}
 
 				// install file
-				m_StatusText.Text = "Launching upgrade installer ..";
+				this.Invoke(new MethodInvoker(delegate
+				{
+					m_StatusText.Text = "Launching upgrade installer ..";
+				}));
 				myProcess = new Process();
 				myProcess.StartInfo.FileName = strTempFileName;
 				if(myProcess.Start())
@@ -232,9 +238,12 @@ namespace HijackThisRemoteClient
 					int iReadSize = 8096;
 					int iCurRead=0;
 
-					m_Progress.Minimum=0;
-					m_Progress.Maximum=100;
-					m_Progress.Value=0;
+					this.Invoke(new MethodInvoker(delegate
+					{
+						m_Progress.Minimum=0;
+						m_Progress.Maximum=100;
+						m_Progress.Value=0;
+					}));
 
 					while(iReadSize>0)
 					{
@@ -242,11 +251,14 @@ namespace HijackThisRemoteClient
 						iReadSize = objStream.Read(cBuff,0,8096);
 						iCurRead += iReadSize;
 						float fPercent = (float)iCurRead/(float)iTotalSize;
-						int iPerc = (int)(fPercent*100);
+						int iPerc = iTotalSize>0 ? (int)(fPercent*100) : 0;
 
-						m_Progress.Value= iPerc;
-						m_StatusText.Text="Read "+iCurRead+" of "+iTotalSize+" bytes";
-						m_PercentText.Text=(iPerc).ToString()+"%";
+						this.Invoke(new MethodInvoker(delegate
+						{
+							m_Progress.Value= iPerc;
+							m_StatusText.Text="Read "+iCurRead+" of "+iTotalSize+" bytes";
+							m_PercentText.Text=(iPerc).ToString()+"%";
+						}));
 						fs.Write(cBuff,0,iReadSize);
 					}
 					fs.Close();

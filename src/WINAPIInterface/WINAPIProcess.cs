@@ -74,7 +74,7 @@ namespace WINAPIInterface
 			pe.dwSize=296;
 
 			// Loop through all processes until process found
-			while(WINAPIProcess.Process32Next(hProcessSnap,ref pe)!=0)
+			for(int iMore=WINAPIProcess.Process32First(hProcessSnap,ref pe); iMore!=0; iMore=WINAPIProcess.Process32Next(hProcessSnap,ref pe))
 			{    
 				// Retrieve process name
 				string strEntry=pe.szExeFile.ToString();
@@ -114,7 +114,7 @@ namespace WINAPIInterface
 			pe.dwSize=296;
 
 			// Loop through all processes 
-			while(WINAPIProcess.Process32Next(hProcessSnap,ref pe)!=0)
+			for(int iMore=WINAPIProcess.Process32First(hProcessSnap,ref pe); iMore!=0; iMore=WINAPIProcess.Process32Next(hProcessSnap,ref pe))
 			{    
 				// Retrieve process name
 				string strEntry=pe.szExeFile.ToString();
@@ -145,7 +145,7 @@ namespace WINAPIInterface
 			pe.dwSize=296;
 
 			// Loop through all processes 
-			while(WINAPIProcess.Process32Next(hProcessSnap,ref pe)!=0)
+			for(int iMore=WINAPIProcess.Process32First(hProcessSnap,ref pe); iMore!=0; iMore=WINAPIProcess.Process32Next(hProcessSnap,ref pe))
 			{    
 				// Retrieve process name
 				string strEntry=pe.szExeFile.ToString();
@@ -256,6 +256,7 @@ namespace WINAPIInterface
 
 			// exyt
 			WINAPIProcess.ExitWindowsEx (EWX_VALUE, 0);
+			WINAPIProcess.CloseHandle(hToken);
 		}
 
 
@@ -273,7 +274,7 @@ namespace WINAPIInterface
 			public uint th32ParentProcessID ; 
 			public int pcPriClassBase ; 
 			public uint dwFlags ; 
-			[MarshalAs(UnmanagedType.ByValTStr,SizeConst=256)]
+			[MarshalAs(UnmanagedType.ByValTStr,SizeConst=260)]
 			public string szExeFile ; 
 		} ;
 
