@@ -306,14 +306,16 @@ namespace HijackThisRemoteClient
 					if(result == DialogResult.Yes)
 					{
 						// User clicked Yes, abort ..
-						MyThread.Resume();
+						if(MyThread.IsAlive)
+							MyThread.Resume();
 						MyThread.Abort();
 
 					} else
 					{
 						// cancel
 						e.Cancel=true;
-						MyThread.Resume();
+						if(MyThread.IsAlive)
+							MyThread.Resume();
 					}
 				} else
 				{
@@ -323,7 +325,8 @@ namespace HijackThisRemoteClient
 					if(result == DialogResult.Yes)
 					{
 						// User clicked Yes, abort ..
-						MyThread.Resume();
+						if(MyThread.IsAlive)
+							MyThread.Resume();
 						MyThread.Abort();
 						this.Closing -= new System.ComponentModel.CancelEventHandler(this.UpgradeForm_Closing);
 						Application.Exit();
@@ -331,7 +334,8 @@ namespace HijackThisRemoteClient
 					{
 						// cancel
 						e.Cancel=true;
-						MyThread.Resume();
+						if(MyThread.IsAlive)
+							MyThread.Resume();
 					}
 
 				}
